@@ -161,6 +161,7 @@ namespace Welberen
                 new ToolStripSeparator(),
                 new ToolStripMenuItem("Open Welberen", null, delegate { Program.Browse(HomeUrl()); }),
                 new ToolStripMenuItem("Settings", null, delegate { Program.Browse(SettingsUrl()); }),
+                new ToolStripMenuItem("Copy address", null, delegate { CopyAddress(); }),
                 restartItem,
                 new ToolStripSeparator(),
                 new ToolStripMenuItem("Exit Welberen Server", null, delegate { Quit(); })
@@ -413,6 +414,8 @@ namespace Welberen
             }
             try
             {
+                // An exit this program asked for is not a crash to revive.
+                server.EnableRaisingEvents = false;
                 if (!server.HasExited)
                 {
                     server.Kill();
@@ -471,7 +474,12 @@ namespace Welberen
             }
             OnUi(delegate
             {
-                statusItem.Text = text;
+                // A server of ours that is not running keeps the reason already
+                // given: not built, could not start, restarting or given up.
+                if (up || !ownsServer || ProcessAlive())
+                {
+                    statusItem.Text = text;
+                }
                 icon.Text = (up ? "Welberen Server - running" : "Welberen Server - stopped");
                 relayItem.Text = remote == null
                     ? "On this computer and this network"
@@ -822,7 +830,9 @@ namespace Welberen
 
         private async Task Supervise(bool up)
         {
-            if (!ownsServer || quitting)
+            // No process at all means it could not be started, which starting it
+            // again will not mend: the status line already says why.
+            if (!ownsServer || quitting || server == null)
             {
                 return;
             }
@@ -906,7 +916,7 @@ namespace Welberen
                 if (attempts == 1)
                 {
                     icon.ShowBalloonTip(4000, "Welberen Server stopped",
-                        "It " + why + ". Starting it again…", ToolTipIcon.Warning);
+                        why.Substring(0, 1).ToUpperInvariant() + why.Substring(1) + ". Starting it again…", ToolTipIcon.Warning);
                 }
 
                 await Task.Delay(delay);
@@ -1253,7 +1263,7 @@ namespace Welberen
                 bool on = action == "on";
                 try
                 {
-                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey, true))
+                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey))
                     {
                         if (key == null)
                         {
