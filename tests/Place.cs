@@ -19,6 +19,7 @@ namespace Welberen.Tests
     internal sealed class Place : IDisposable
     {
         internal static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelveRo.exe");
+        private static readonly string SystemPath = Environment.GetEnvironmentVariable("PATH");
 
         internal readonly string Root;
         internal readonly string Home;
@@ -37,12 +38,13 @@ namespace Welberen.Tests
             Port = port == 0 ? FreePort() : port;
             RootUrl = "http://127.0.0.1:" + Port + "/";
             browsed = Path.Combine(dir, "browsed.txt");
-            Copy(Path.Combine(Repo(), "stubs"), Root);
+            Directory.CreateDirectory(dir);
+            Process.Start("cp", "-r '" + Path.Combine(Repo(), "stubs") + "' '" + Root + "'").WaitForExit();
             Directory.CreateDirectory(Home);
             string bin = Path.Combine(dir, "bin");
             Directory.CreateDirectory(bin);
             Script(Path.Combine(bin, "xdg-open"), "echo \"$1\" >> '" + browsed + "'");
-            SearchPath = bin + ":" + Path.Combine(Root, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+            SearchPath = bin + ":" + Path.Combine(Root, "bin") + ":" + SystemPath;
         }
 
         internal static int FreePort()
@@ -62,20 +64,6 @@ namespace Welberen.Tests
                 at = Path.GetDirectoryName(at.TrimEnd('/'));
             }
             return at;
-        }
-
-        private static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-            {
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            }
-            foreach (string folder in Directory.GetDirectories(from))
-            {
-                Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
-            }
-            Process.Start("chmod", "-R +x '" + to + "'").WaitForExit();
         }
 
         internal static void Script(string path, string body)
@@ -159,7 +147,7 @@ namespace Welberen.Tests
             foreach (string proc in Directory.GetDirectories("/proc"))
             {
                 int pid;
-                if (!int.TryParse(Path.GetFileName(proc), out pid) || pid == Process.GetCurrentProcess().Id)
+                if (!int.TryParse(Path.GetFileName(proc), out pid))
                 {
                     continue;
                 }

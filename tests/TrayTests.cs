@@ -171,22 +171,24 @@ namespace Welberen.Tests
             using (Place place = new Place(Port))
             {
                 string tunnel = Path.Combine(place.Root, "ops", "installer", "tunnel.ps1");
-                LiveTray tray = new LiveTray(place, true);
-                Assert.True(Answers(place));
-                int first = place.ServerPids()[0];
-                tray.Click("Restart server");
-                Assert.True(Place.Until(delegate { return place.ServerPids().Count == 1 && place.ServerPids()[0] != first; }));
-                int second = place.ServerPids()[0];
-                Assert.True(Answers(place));
-                Assert.Single(Place.Pids(tunnel));
+                using (LiveTray tray = new LiveTray(place, true))
+                {
+                    Assert.True(Answers(place));
+                    int first = place.ServerPids()[0];
+                    tray.Click("Restart server");
+                    Assert.True(Place.Until(delegate { return place.ServerPids().Count == 1 && place.ServerPids()[0] != first; }));
+                    int second = place.ServerPids()[0];
+                    Assert.True(Answers(place));
+                    Assert.Single(Place.Pids(tunnel));
 
-                // The server that was stopped on purpose is not revived over the new one.
-                Thread.Sleep(5000);
-                Assert.Equal(new[] { second }, place.ServerPids());
+                    // The server that was stopped on purpose is not revived over the new one.
+                    Thread.Sleep(5000);
+                    Assert.Equal(new[] { second }, place.ServerPids());
 
-                Assert.True(tray.Quit());
-                Assert.Empty(place.ServerPids());
-                Assert.Empty(Place.Pids(tunnel));
+                    Assert.True(tray.Quit());
+                    Assert.Empty(place.ServerPids());
+                    Assert.Empty(Place.Pids(tunnel));
+                }
             }
         }
 
