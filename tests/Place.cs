@@ -210,7 +210,14 @@ namespace Welberen.Tests
             }
             foreach (int pid in Pids(dir))
             {
-                Process.Start("kill", "-9 " + pid).WaitForExit();
+                try
+                {
+                    Process.GetProcessById(pid).Kill();
+                }
+                catch
+                {
+                    // It ended meanwhile.
+                }
             }
             Directory.Delete(dir, true);
         }

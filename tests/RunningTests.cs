@@ -76,7 +76,7 @@ namespace Welberen.Tests
             {
                 Started(place);
                 int first = place.ServerPids()[0];
-                Process.Start("kill", "-9 " + first).WaitForExit();
+                Process.GetProcessById(first).Kill();
                 Assert.True(Place.Until(delegate
                 {
                     return place.ServerPids().Count == 1 && place.ServerPids()[0] != first &&
