@@ -916,7 +916,8 @@ namespace Welberen
                 if (attempts == 1)
                 {
                     icon.ShowBalloonTip(4000, "Welberen Server stopped",
-                        why.Substring(0, 1).ToUpperInvariant() + why.Substring(1) + ". Starting it again…", ToolTipIcon.Warning);
+                        why.Substring(0, 1).ToUpperInvariant() + why.Substring(1) + ". Starting it again…",
+                        ToolTipIcon.Warning);
                 }
 
                 await Task.Delay(delay);
