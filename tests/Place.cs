@@ -132,7 +132,13 @@ namespace Welberen.Tests
                 info.EnvironmentVariables[pair[0]] = pair[1];
             }
             Process.Start(info).Dispose();
-            Assert.True(Until(delegate { return Get(RootUrl + "api/health") != null; }));
+            Assert.True(Answers());
+        }
+
+        // Whether the server at this place's port answers its health check within 20 s.
+        internal bool Answers()
+        {
+            return Until(delegate { return Get(RootUrl + "api/health") != null; });
         }
 
         internal string[] Browsed()

@@ -12,7 +12,7 @@ namespace Welberen.Tests
         private static Process Started(Place place, string arguments = "", string exe = null)
         {
             Process tray = place.Start(arguments, exe);
-            Assert.True(Place.Until(delegate { return Place.Get(place.RootUrl + "api/health") != null; }));
+            Assert.True(place.Answers());
             return tray;
         }
 

@@ -116,11 +116,6 @@ namespace Welberen.Tests
             }
         }
 
-        private static bool Answers(Place place)
-        {
-            return Place.Until(delegate { return Place.Get(place.RootUrl + "api/health") != null; });
-        }
-
         [Fact]
         public void CopyAddressCopiesThePublicAddressElseThisComputers()
         {
@@ -173,12 +168,12 @@ namespace Welberen.Tests
                 string tunnel = Path.Combine(place.Root, "ops", "installer", "tunnel.ps1");
                 using (LiveTray tray = new LiveTray(place, true))
                 {
-                    Assert.True(Answers(place));
+                    Assert.True(place.Answers());
                     int first = place.ServerPids()[0];
                     tray.Click("Restart server");
                     Assert.True(Place.Until(delegate { return place.ServerPids().Count == 1 && place.ServerPids()[0] != first; }));
                     int second = place.ServerPids()[0];
-                    Assert.True(Answers(place));
+                    Assert.True(place.Answers());
                     Assert.Single(Place.Pids(tunnel));
 
                     // The server that was stopped on purpose is not revived over the new one.
