@@ -623,6 +623,12 @@ namespace Welberen
                     {
                         throw new Exception("could not read the download page");
                     }
+                    // Signed is not enough: an older release was signed too, and
+                    // running it would take the installed version back.
+                    if (JsonString(doc, "product") != "welberen" || CompareVersions(latest, version) < 0)
+                    {
+                        throw new Exception("the download page no longer offers version " + version);
+                    }
                     version = latest;
                     file = JsonString(doc, "file");
                     sha = JsonString(doc, "sha256").ToLowerInvariant();
@@ -630,7 +636,8 @@ namespace Welberen
                     {
                         throw new Exception(file + " is not signed with the Welberen release key");
                     }
-                    if (!Regex.IsMatch(file, @"^[A-Za-z0-9._-]+\.exe$"))
+                    if (!file.StartsWith("WelberenSetup-", StringComparison.Ordinal) ||
+                        !Regex.IsMatch(file, @"^[A-Za-z0-9._-]+\.exe$"))
                     {
                         throw new Exception("the download page named an odd file: " + file);
                     }
@@ -1065,6 +1072,10 @@ namespace Welberen
                 request.Timeout = timeoutMs;
                 request.ReadWriteTimeout = timeoutMs;
                 request.Method = "GET";
+                // Timeout holds only for a request that is not asynchronous, so a
+                // server that takes the connection and never answers is cut off here.
+                using (CancellationTokenSource cancel = new CancellationTokenSource(timeoutMs))
+                using (cancel.Token.Register(request.Abort))
                 using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
