@@ -1057,7 +1057,7 @@ namespace Welberen
             {
                 ServicePointManager.SecurityProtocol =
                     SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
             }
             catch
             {
