@@ -288,11 +288,11 @@ namespace Welberen
 
                 // Otherwise the repository's own copy, then the program's icon.
                 string here = Assembly.GetExecutingAssembly().Location;
-                string output = Path.Combine(repoRootStatic ?? Environment.CurrentDirectory,
+                string repoCopy = Path.Combine(repoRootStatic ?? Environment.CurrentDirectory,
                     "ops", "tray", "welberen.ico");
-                if (File.Exists(output))
+                if (File.Exists(repoCopy))
                 {
-                    return new Icon(output, SystemInformation.SmallIconSize);
+                    return new Icon(repoCopy, SystemInformation.SmallIconSize);
                 }
 
                 if (!string.IsNullOrEmpty(here))
