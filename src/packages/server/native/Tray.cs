@@ -29,7 +29,7 @@ namespace Welberen
     //
     // Both processes are adopted by a job, so they go with this program.
     //
-    // Build:  csc /target:winexe /optimize+ /reference:System.Windows.Forms.dll,System.Drawing.dll,System.Configuration.Install.dll MelveRo.cs /out:MelveRo.exe
+    // Build:  csc /target:winexe /optimize+ /reference:System.Windows.Forms.dll,System.Drawing.dll,System.Configuration.Install.dll *.cs /out:MelveRo.exe
     internal sealed class Tray : IDisposable
     {
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
