@@ -206,7 +206,7 @@ namespace Welberen
             poll.Start();
 
             // Look once straight away rather than waiting out the first tick.
-            Task.Run(async () => { await Refresh(); });
+            OnUi(async delegate { await Refresh(); });
         }
 
         // The folder this program is in, whether it was started directly or out
@@ -446,7 +446,7 @@ namespace Welberen
                     : "Reconnecting the relay tunnel. Something else owns the server (--no-server).",
                 ToolTipIcon.Info);
             // Look again straight away rather than waiting out the poll.
-            Task.Run(async () => { await Refresh(); });
+            OnUi(async delegate { await Refresh(); });
         }
 
         // ----- health and tunnel checks ------------------------------------
@@ -910,10 +910,10 @@ namespace Welberen
                     {
                         statusItem.Text = "Welberen Server keeps stopping - it is not being restarted";
                         icon.Text = "Welberen Server - stopped";
+                        icon.ShowBalloonTip(8000, "Welberen Server keeps stopping",
+                            "Tried " + MaxRestarts + " times. Check the log, then use Restart server.",
+                            ToolTipIcon.Error);
                     });
-                    icon.ShowBalloonTip(8000, "Welberen Server keeps stopping",
-                        "Tried " + MaxRestarts + " times. Check the log, then use Restart server.",
-                        ToolTipIcon.Error);
                     return;
                 }
 
@@ -922,9 +922,12 @@ namespace Welberen
                 OnUi(delegate { statusItem.Text = "Welberen Server stopped - starting it again…"; });
                 if (attempts == 1)
                 {
-                    icon.ShowBalloonTip(4000, "Welberen Server stopped",
-                        why.Substring(0, 1).ToUpperInvariant() + why.Substring(1) + ". Starting it again…",
-                        ToolTipIcon.Warning);
+                    OnUi(delegate
+                    {
+                        icon.ShowBalloonTip(4000, "Welberen Server stopped",
+                            why.Substring(0, 1).ToUpperInvariant() + why.Substring(1) + ". Starting it again…",
+                            ToolTipIcon.Warning);
+                    });
                 }
 
                 await Task.Delay(delay);
@@ -947,8 +950,11 @@ namespace Welberen
                 bool back = await Answers(RootUrl + "api/health", 2500);
                 if (back)
                 {
-                    OnUi(delegate { statusItem.Text = "Welberen Server is running on port " + Port; });
-                    icon.ShowBalloonTip(3000, "Welberen Server", "It is back up.", ToolTipIcon.Info);
+                    OnUi(delegate
+                    {
+                        statusItem.Text = "Welberen Server is running on port " + Port;
+                        icon.ShowBalloonTip(3000, "Welberen Server", "It is back up.", ToolTipIcon.Info);
+                    });
                 }
             }
             finally
@@ -964,6 +970,13 @@ namespace Welberen
             if (menu.IsHandleCreated && menu.InvokeRequired)
             {
                 menu.BeginInvoke(action);
+                return;
+            }
+            // Until the menu is first shown it has no handle to tell the threads
+            // apart, so the context the constructor captured takes the action there.
+            if (!menu.IsHandleCreated && ui != null)
+            {
+                ui.Post(delegate { action(); }, null);
                 return;
             }
             action();
