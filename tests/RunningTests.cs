@@ -79,7 +79,7 @@ namespace Welberen.Tests
                 Process.GetProcessById(first).Kill();
                 Assert.True(Place.Until(delegate
                 {
-                    return place.ServerPids().Count == 1 && place.ServerPids()[0] != first &&
+                    return !place.ServerPids().Contains(first) && place.ServerPids().Count == 1 &&
                         Place.Get(place.RootUrl + "api/health") != null;
                 }));
             }

@@ -152,7 +152,9 @@ namespace Welberen.Tests
                 using (LiveTray tray = new LiveTray(place, false))
                 {
                     Assert.True(Place.Until(delegate { return tray.Line("statusItem").EndsWith("port " + Port); }));
+                    // Each click starts its own xdg-open, so the second waits for the first.
                     tray.Click("Open Welberen");
+                    Assert.True(Place.Until(delegate { return place.Browsed().Length == 1; }));
                     tray.Click("Settings");
                     Assert.True(Place.Until(delegate { return place.Browsed().Length == 2; }));
                     Assert.Equal(new[] { home, home.TrimEnd('/') + "#settings" }, place.Browsed());
@@ -182,7 +184,7 @@ namespace Welberen.Tests
 
                     Assert.True(tray.Quit());
                     Assert.Empty(place.ServerPids());
-                    Assert.Empty(Place.Pids(tunnel));
+                    Assert.True(Place.Until(delegate { return Place.Pids(tunnel).Count == 0; }));
                 }
             }
         }
