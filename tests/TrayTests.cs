@@ -31,12 +31,14 @@ namespace Welberen.Tests
             Thread thread = new Thread(delegate()
             {
                 context = new WindowsFormsSynchronizationContext();
-                SynchronizationContext.SetSynchronizationContext(context);
                 ready.Set();
 
                 // Each Tray's Quit ends the loop, and the next Tray needs it again.
+                // A loop that has ended leaves a plain context behind, so the
+                // context is put back first, as Program has it before its loop.
                 while (true)
                 {
+                    SynchronizationContext.SetSynchronizationContext(context);
                     Application.Run();
                     loopEnded.Set();
                 }
