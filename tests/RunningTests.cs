@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -79,7 +80,9 @@ namespace Welberen.Tests
                 Process.GetProcessById(first).Kill();
                 Assert.True(Place.Until(delegate
                 {
-                    return !place.ServerPids().Contains(first) && place.ServerPids().Count == 1 &&
+                    // One reading of /proc, so the list cannot change between the two checks.
+                    List<int> pids = place.ServerPids();
+                    return pids.Count == 1 && pids[0] != first &&
                         Place.Get(place.RootUrl + "api/health") != null;
                 }));
             }
